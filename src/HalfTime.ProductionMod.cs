@@ -1,6 +1,8 @@
 using MelonLoader;
 using System;
 
+[assembly: MelonInfo(typeof(HalfTimeProduction.ProductionMod), "HalfTime Production", "0.1.0", "HalfTime Production developers")]
+
 namespace HalfTimeProduction;
 
 public sealed class ProductionMod : MelonMod
