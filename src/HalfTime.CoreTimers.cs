@@ -101,17 +101,17 @@ public static class CoreTimers
 
     private static bool OvenRealtimePrefix(object __instance)
     {
-        MethodInfo? ovenUsesDesiredMinutes = _ovenTimePass;
+        MethodInfo? ovenTimePass = _ovenTimePass;
         // The field is read once into a local, so a concurrent reset cannot null it between the
         // check and Invoke. Returning true runs the original.
-        if (ovenUsesDesiredMinutes == null || Volatile.Read(ref _ovenRedirectDisabled) != 0 || _insideOvenRedirect) return true;
+        if (ovenTimePass == null || Volatile.Read(ref _ovenRedirectDisabled) != 0 || _insideOvenRedirect) return true;
 
         _insideOvenRedirect = true;
         try
         {
             // OnTimePass(1) passes through the scaling prefix, so one realtime minute advances the
             // oven 2. Returning false skips the original so the tick is not counted twice.
-            ovenUsesDesiredMinutes.Invoke(__instance, new object[] { 1 });
+            ovenTimePass.Invoke(__instance, new object[] { 1 });
             return false;
         }
         catch (TargetInvocationException error)
