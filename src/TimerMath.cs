@@ -13,13 +13,13 @@ internal static class TimerMath
         if (minutes <= 0) return minutes;
         // Results saturate at int.MaxValue. For example, 1,073,741,824 doubled would wrap
         // negative.
-        return minutes > int.MaxValue / TimerMath.Multiplier ? int.MaxValue : minutes * TimerMath.Multiplier;
+        return minutes > int.MaxValue / Multiplier ? int.MaxValue : minutes * Multiplier;
     }
 
     internal static float ScaleGrowthDelta(float before, float requested)
     {
         // Lowered, equal or non-finite requests return unchanged.
         if (!float.IsFinite(before) || !float.IsFinite(requested) || requested <= before) return requested;
-        return Math.Clamp(before + ((requested - before) * 2f), 0f, 1f);
+        return Math.Clamp(before + ((requested - before) * Multiplier), 0f, 1f);
     }
 }
