@@ -256,18 +256,18 @@ internal static class GrowthTimers
     /// <summary>Uses the Il2Cpp property or backing field that the named property currently uses.</summary>
     private static float ReadFloat(object instance, string name)
     {
-        MemberInfo p = FindMember(instance.GetType(), name) ?? throw new MissingMemberException(name);
+        MemberInfo member = FindMember(instance.GetType(), name) ?? throw new MissingMemberException(name);
         // The unboxing cast throws if the member is not a float. Callers catch that and warn.
-        if (p is PropertyInfo pr) return (float)pr.GetValue(instance)!;
-        if (p is FieldInfo f) return (float)f.GetValue(instance)!;
+        if (member is PropertyInfo property) return (float)property.GetValue(instance)!;
+        if (member is FieldInfo field) return (float)field.GetValue(instance)!;
         throw new MissingMemberException(name);
     }
 
     private static void WriteFloat(object instance, string name, float value)
     {
-        MemberInfo p = FindMember(instance.GetType(), name) ?? throw new MissingMemberException(name);
-        if (p is PropertyInfo pr) { pr.SetValue(instance, value); return; }
-        if (p is FieldInfo f) { f.SetValue(instance, value); return; }
+        MemberInfo member = FindMember(instance.GetType(), name) ?? throw new MissingMemberException(name);
+        if (member is PropertyInfo property) { property.SetValue(instance, value); return; }
+        if (member is FieldInfo field) { field.SetValue(instance, value); return; }
         throw new MissingMemberException(name);
     }
 
