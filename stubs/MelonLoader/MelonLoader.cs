@@ -38,7 +38,7 @@ public abstract class MelonMod
 
 public static class MelonLogger
 {
-    /// <summary>Prints one console line a message, tagged with the mod's name and the level.</summary>
+    /// <summary>Prints each message as one console line, tagged with the mod's name and the level.</summary>
     public sealed class Instance
     {
         private readonly string _name;
